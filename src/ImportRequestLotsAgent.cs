@@ -113,9 +113,7 @@ namespace Fenlalio.Communication.Library.ImportQuestionnaireDispatcherAgent
         {
             // Transaction name identifying this operation, distinct from the setup agent's
             // "Request.StartImportLots".
-            string BTName = "Request.ImportLots";
-
-            return new BusinessTransaction(BTName,
+            return new BusinessTransaction("Request.ImportLots",
                 new ApplicationInfo()
                 {
                     ClientApplicationDateTime = DateTime.UtcNow,

@@ -111,9 +111,7 @@ namespace Fenlalio.Communication.Library.ImportQuestionnaireDispatcherAgent
 
         private BusinessTransaction CreateBT()
         {
-            string BTName = "Request.StartImportLots";
-
-            return new BusinessTransaction(BTName,
+            return new BusinessTransaction("Request.StartImportLots",
                 new ApplicationInfo()
                 {
                     ClientApplicationDateTime = DateTime.UtcNow,
